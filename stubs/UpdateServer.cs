@@ -17,7 +17,7 @@ namespace TorviRio.Launcher
 {
     internal sealed class UpdateServer : HttpMessageHandler
     {
-        private static readonly Uri Origin = new Uri("https://torvirio.example/updater/beta/");
+        internal static readonly Uri Origin = new Uri("https://torvirio.example/updater/beta/");
         private readonly string folder;
 
         internal UpdateServer(string folder)

@@ -45,12 +45,12 @@ namespace TorviRio.Launcher
 
             internal Task<AssetPackPatch> PlanAsync(string target, string previous)
             {
-                return AssetPackPatch.PlanAsync(sandbox.Http, new Uri(Sandbox.Origin, "files/" + Recipe.Hash), Recipe, Pack, target, previous, PreviousHash, CancellationToken.None);
+                return AssetPackPatch.PlanAsync(sandbox.Http, new Uri(UpdateServer.Origin, "files/" + Recipe.Hash), Recipe, Pack, target, previous, PreviousHash, CancellationToken.None);
             }
 
             internal Task<bool> WriteAsync(AssetPackPatch patch, string output)
             {
-                return patch.WriteAsync(sandbox.Http, new Uri(Sandbox.Origin, "files/" + Pack.Hash), Pack.Bytes, sandbox.PathOf(output), delegate { }, () => false, CancellationToken.None);
+                return patch.WriteAsync(sandbox.Http, new Uri(UpdateServer.Origin, "files/" + Pack.Hash), Pack.Bytes, sandbox.PathOf(output), delegate { }, () => false, CancellationToken.None);
             }
         }
 

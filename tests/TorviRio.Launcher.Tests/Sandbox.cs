@@ -15,7 +15,6 @@ namespace TorviRio.Launcher
     internal sealed class Sandbox : IDisposable
     {
         internal const long ReleaseNumber = 2026121501;
-        internal static readonly Uri Origin = new Uri("https://torvirio.example/updater/beta/");
 
         internal Sandbox()
         {
