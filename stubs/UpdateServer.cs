@@ -7,6 +7,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -48,11 +49,10 @@ namespace TorviRio.Launcher
 
             // "from-to", "from-" and the suffix form "-count" are read as HTTP defines them, with
             // the end cut to the file's last byte.
-            RangeItemHeaderValue item = null;
-            foreach (RangeItemHeaderValue only in range.Ranges) item = only;
+            RangeItemHeaderValue item = range.Ranges.Single();
             long from = item.From ?? Math.Max(0, body.Length - item.To.Value);
             long to = item.From.HasValue && item.To.HasValue ? Math.Min(item.To.Value, body.Length - 1) : body.Length - 1;
-            if (from >= body.Length || from > to)
+            if (from > to)
             {
                 var refused = new HttpResponseMessage(HttpStatusCode.RequestedRangeNotSatisfiable) { RequestMessage = request, Content = new ByteArrayContent(new byte[0]) };
                 refused.Content.Headers.ContentRange = new ContentRangeHeaderValue(body.Length);

@@ -19,7 +19,7 @@ namespace TorviRio.Launcher
             using (var sandbox = new Sandbox())
             {
                 if (served)
-                    File.WriteAllText(Path.Combine(sandbox.Folder, "server", BetaRelease.ManifestFile), sandbox.UnsignedManifest());
+                    File.WriteAllText(Path.Combine(sandbox.ServerFolder, BetaRelease.ManifestFile), sandbox.UnsignedManifest());
                 LauncherUpdate update = LauncherUpdate.Start(sandbox.Release());
                 LauncherUpdate.UpdateStatus status = null;
                 for (int poll = 0; poll < 400 && (status == null || status.Phase == "checking" || status.Phase == "verifying" || status.Phase == "downloading"); poll++)
@@ -39,7 +39,7 @@ namespace TorviRio.Launcher
         {
             using (var sandbox = new Sandbox())
             {
-                File.WriteAllText(Path.Combine(sandbox.Folder, "server", BetaRelease.ManifestFile), sandbox.UnsignedManifest());
+                File.WriteAllText(Path.Combine(sandbox.ServerFolder, BetaRelease.ManifestFile), sandbox.UnsignedManifest());
                 bool started = false;
                 var selfUpdate = new LauncherSelfUpdate(sandbox.Release(), sandbox.PathOf("launcher"), new Version(1, 0, 0, 0), path => started = true);
                 Assert.False(await selfUpdate.TryStartAsync(CancellationToken.None));

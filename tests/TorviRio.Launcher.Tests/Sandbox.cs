@@ -19,8 +19,8 @@ namespace TorviRio.Launcher
         internal Sandbox()
         {
             Folder = Path.Combine(Path.GetTempPath(), "torvirio-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(Folder, "server", "files"));
-            Server = new UpdateServer(Path.Combine(Folder, "server"));
+            Directory.CreateDirectory(Path.Combine(ServerFolder, "files"));
+            Server = new UpdateServer(ServerFolder);
             Http = new HttpClient(Server);
         }
 
@@ -28,10 +28,11 @@ namespace TorviRio.Launcher
         internal UpdateServer Server { get; }
         internal HttpClient Http { get; }
         internal string Root => Path.Combine(Folder, "root");
+        internal string ServerFolder => Path.Combine(Folder, "server");
 
         internal BetaRelease Release() { return new BetaRelease(Root, Http); }
         internal string PathOf(string name) { return Path.Combine(Folder, name); }
-        internal string Served(string hash) { return Path.Combine(Folder, "server", "files", hash); }
+        internal string Served(string hash) { return Path.Combine(ServerFolder, "files", hash); }
 
         internal BetaRelease.Blob Serve(byte[] body)
         {
