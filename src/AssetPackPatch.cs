@@ -55,7 +55,7 @@ namespace TorviRio.Launcher
             var serializer = new DataContractJsonSerializer(typeof(Recipe), new DataContractJsonSerializerSettings { MaxItemsInObjectGraph = MaximumPieces * 6 + 8 });
             Recipe recipe;
             using (var stream = new MemoryStream(bytes, false)) recipe = serializer.ReadObject(stream) as Recipe;
-            if (recipe == null || recipe.Version != 1 || recipe.PackHash != pack.Hash || recipe.PackBytes != pack.Bytes || !BetaRelease.IsHash(recipe.BaseHash) || recipe.BaseBytes <= 0 || recipe.BaseBytes > 1073741824L || recipe.Pieces == null || recipe.Pieces.Length == 0 || recipe.Pieces.Length > MaximumPieces) throw new InvalidDataException("Invalid signed asset patch recipe.");
+            if (recipe == null || recipe.Version != 1 || recipe.PackHash != pack.Hash || recipe.PackBytes != pack.Bytes || !BetaRelease.IsHash(recipe.BaseHash) || recipe.BaseBytes <= 0 || recipe.BaseBytes > BetaRelease.MaximumPackBytes || recipe.Pieces == null || recipe.Pieces.Length == 0 || recipe.Pieces.Length > MaximumPieces) throw new InvalidDataException("Invalid signed asset patch recipe.");
             var planned = new List<Piece>(recipe.Pieces.Length); long offset = 0;
             // Pieces are laid end to end, so offsets come from running sums, e.g. sizes 100 and
             // 200 give offsets 0 and 100 and a final total of 300. Every piece must fit both

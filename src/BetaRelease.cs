@@ -35,7 +35,8 @@ namespace TorviRio.Launcher
         internal const string PackFile = "assets.rotpak";
         internal const string ManifestFile = "release.json";
         /// <summary>
-        /// One GiB, used as the size ceiling for the pack entry in RequiredFiles.
+        /// One GiB, used as the size ceiling for the pack entry in RequiredFiles and for the base
+        /// pack that a patch recipe names.
         /// </summary>
         internal const long MaximumPackBytes = 1L * 1024 * 1024 * 1024;
 
@@ -380,7 +381,7 @@ namespace TorviRio.Launcher
                 // ceiling, and a valid hash. A recipe is allowed only on the pack, with a size up
                 // to 2 MiB and a valid hash.
                 if (file?.Name == null || !RequiredFiles.TryGetValue(file.Name, out long limit) || !paths.Add(file.Name) || file.Bytes <= 0 || file.Bytes > limit || !IsHash(file.Hash) ||
-                    file.Recipe != null && (file.Name != PackFile || file.Recipe.Bytes <= 0 || file.Recipe.Bytes > 2L * 1024 * 1024 || !IsHash(file.Recipe.Hash)))
+                    file.Recipe != null && (file.Name != PackFile || file.Recipe.Bytes <= 0 || file.Recipe.Bytes > AssetPackPatch.MaximumRecipeBytes || !IsHash(file.Recipe.Hash)))
                     throw new InvalidDataException("Invalid file in the signed beta release.");
             }
             if (release.Launcher != null)
