@@ -66,7 +66,7 @@ namespace TorviRio.Launcher
         private bool? pauseRequested;
         private string pendingUpdateError;
         /// <summary>
-        /// Starts true so the window opens with disabled buttons until LoadNews finishes the
+        /// Starts true so the window opens with disabled buttons until OnLoaded finishes the
         /// launcher self-update check.
         /// </summary>
         private bool checkingLauncher = true;
@@ -95,11 +95,11 @@ namespace TorviRio.Launcher
         /// </summary>
         private bool isClosing;
 
-        private async void LoadNews(object sender, RoutedEventArgs e)
+        private async void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Unsubscribing makes the self-update check, update start and news fetch run only
             // once, even if Loaded fires again.
-            Loaded -= LoadNews;
+            Loaded -= OnLoaded;
             // A true result closes the window without checking the game or loading news.
             if (await LauncherSelfUpdate.ForPlayer(release).TryStartAsync(closing.Token))
             {
