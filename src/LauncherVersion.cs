@@ -2,9 +2,7 @@
  * Holds the launcher's version number as a fixed string constant, which gives the assembly its
  * version and file version.
  */
-using System.Net.Http;
 using System.Reflection;
-using System.Windows;
 
 [assembly: AssemblyVersion(TorviRio.Launcher.LauncherVersion.Number)]
 [assembly: AssemblyFileVersion(TorviRio.Launcher.LauncherVersion.Number)]

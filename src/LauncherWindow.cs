@@ -20,7 +20,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
 
 namespace TorviRio.Launcher
@@ -42,7 +41,7 @@ namespace TorviRio.Launcher
         /// Ticks on the UI thread, so PollUpdate can touch controls directly. It runs only while an
         /// update exists: CheckForUpdates starts it, and FinishUpdate and OnClosed stop it.
         /// </summary>
-        private readonly DispatcherTimer updateTimer = new DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
+        private readonly DispatcherTimer updateTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(250)
         };
@@ -177,8 +176,7 @@ namespace TorviRio.Launcher
 
             // readyToPlay can be cleared here but never set. For example, ready true with the file
             // now missing gives false, and the label becomes "_Install".
-            bool gameInstalled = File.Exists(gamePath);
-            readyToPlay &= gameInstalled;
+            readyToPlay &= File.Exists(gamePath);
             PlayButton.IsEnabled = true;
             PlayButton.Content = readyToPlay ? "_Play" :
                 pendingUpdateError == null ? "_Install" : "_Retry update";
@@ -706,9 +704,8 @@ namespace TorviRio.Launcher
             {
                 // Receives the Report callback for phase updates, a pause query and the
                 // cancellation token.
-                string gamePath = await release.InstallAsync(Report, () => paused, cancellation.Token)
+                InstalledGamePath = await release.InstallAsync(Report, () => paused, cancellation.Token)
                     .ConfigureAwait(false);
-                InstalledGamePath = gamePath;
                 Report("ready", 0, 0);
             }
             catch (OperationCanceledException)
